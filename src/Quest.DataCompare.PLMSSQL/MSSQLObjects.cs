@@ -4,6 +4,7 @@ using System.Collections;
 using Quest.DataCompare.PL;
 using Quest.DataCompare.PL.Enumerators;
 using Quest.DataCompare.PL.Helpers;
+using DataCompareOptions = Quest.DataCompare.PL.DataCompareOptions;
 using System.Data.SqlTypes;
 using System.Collections.Generic;
 

@@ -275,7 +275,7 @@ namespace Quest.DataCompare.PLMSSQL
 
                 }
             }
-            builder.Remove(builder.Length - 4, 2);
+            builder.Remove(builder.Length - 2 - Environment.NewLine.Length, 2);
             if (builder.Length > 0)
             {
                 builder.Insert(0, "WITH ");

@@ -7,6 +7,8 @@ using Quest.DataCompare.PL.Enumerators;
 using Quest.DataCompare.PL.DataCompareOptions;
 
 using Quest.DataCompare.PL.Helpers;
+using Quest.DataCompare.PL.IO;
+using Enumerators = Quest.DataCompare.PL.Enumerators;
 
 namespace Quest.DataCompare.PLMSSQL
 {

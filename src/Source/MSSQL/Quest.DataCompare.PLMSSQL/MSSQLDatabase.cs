@@ -722,6 +722,7 @@ AND INDEXPROPERTY(i.id, i.name, N'IsHypothetical') = 0
                             index.IsUnique = (bool)rDescr["Unique"];
                             index.IsClustered = (bool)rDescr["Clustered"];
                             index.IsPrimaryKey = (bool)rDescr["isPrimaryKey"];
+                            index.Type = index.IsPrimaryKey ? MSSQLIndexType.Primary : MSSQLIndexType.Index;
                             index.IsUniqueKey = (bool)rDescr["isUniqueKey"];
 
                             DictionaryList schemaOrUserCollection = this.CompatibilityLevel >= 90 ?
@@ -759,8 +760,6 @@ AND INDEXPROPERTY(i.id, i.name, N'IsHypothetical') = 0
 
                                         iColumn = (MSSQLColumn)indexParentObject.Columns[strColumn];
 
-                                        index.IndexedColumns.Add(strColumn, iColumn);
-
                                         iColumn.HasIndex = true;
 
                                         iColumn.Desc = Convert.ToBoolean(rDescr["desc"]);
@@ -770,6 +769,10 @@ AND INDEXPROPERTY(i.id, i.name, N'IsHypothetical') = 0
                                         if (this.ServerVersion.Major >= 9 && Convert.ToBoolean(rDescr["IsIncluded"]))
                                         {
                                             index.IncludedColumns.Add(strColumn, iColumn);
+                                        }
+                                        else
+                                        {
+                                            index.IndexedColumns.Add(strColumn, iColumn);
                                         }
                                     }
 
