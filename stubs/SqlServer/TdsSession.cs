@@ -40,11 +40,7 @@ namespace SqlServerStandIn
                             send(preLogin());
                             continue;
                         case 0x10:
-                            if (!login(message, answer))
-                            {
-                                send(answer.ToArray());
-                                return;
-                            }
+                            login(message, answer);
                             break;
                         case 0x01:
                             int headers = BitConverter.ToInt32(message, 0);
@@ -115,9 +111,9 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Checks the LOGIN7 message's login, password and initial database.
+        /// Checks the LOGIN7 message's login, password and initial database; the client closes a failed session.
         /// </summary>
-        private bool login(byte[] message, TdsWriter answer)
+        private void login(byte[] message, TdsWriter answer)
         {
             string user = field(message, 40, false);
             string password = field(message, 44, true);
@@ -126,7 +122,7 @@ namespace SqlServerStandIn
             {
                 answer.Error(18456, "Login failed for user '" + user + "'.");
                 answer.Done(0x02, 0);
-                return false;
+                return;
             }
             database = database.Length == 0 ? "master" : database;
             Catalogue.Db db = m_answers.FindDatabase(database);
@@ -134,14 +130,13 @@ namespace SqlServerStandIn
             {
                 answer.Error(4060, "Cannot open database \"" + database + "\" requested by the login. The login failed.");
                 answer.Done(0x02, 0);
-                return false;
+                return;
             }
             m_answers.Database = db;
             answer.DatabaseChange(db.Name, "master");
             answer.CollationChange();
             answer.LoginAck(m_server.Catalogue.Version);
             answer.Done(0, 0);
-            return true;
         }
 
         /// <summary>
