@@ -97,26 +97,21 @@ namespace Quest.DataCompare.PL
         public void ScriptInsert(ScriptKeeper sk, SynchOptions syncOptions, object[] values)
         {
             List<ColumnPair> pairs = PairObject.ColumnPairs;
-            string separator = string.Empty;
-            sk.Write("INSERT INTO " + getScriptName(syncOptions) + " (");
-            foreach (ColumnPair cp in pairs)
-            {
-                if (ShouldIncludeColumnIntoInsert(syncOptions, cp.Target))
-                {
-                    sk.Write(separator + cp.Target.NameQuoted);
-                    separator = ", ";
-                }
-            }
-            sk.Write(") VALUES (");
-            separator = string.Empty;
+            List<int> included = new List<int>();
             for (int i = 0; i < pairs.Count; i++)
             {
                 if (ShouldIncludeColumnIntoInsert(syncOptions, pairs[i].Target))
                 {
-                    sk.Write(separator);
-                    ConvertDataToSQLString(values[i], pairs[i].Target, sk);
-                    separator = ", ";
+                    included.Add(i);
                 }
+            }
+            sk.Write("INSERT INTO " + getScriptName(syncOptions) + " (");
+            sk.Write(string.Join(", ", included.ConvertAll(i => pairs[i].Target.NameQuoted)));
+            sk.Write(") VALUES (");
+            foreach (int i in included)
+            {
+                sk.Write(i == included[0] ? string.Empty : ", ");
+                ConvertDataToSQLString(values[i], pairs[i].Target, sk);
             }
             sk.Write(")" + Environment.NewLine);
         }

@@ -5,18 +5,6 @@ using System.Collections.Generic;
 namespace SqlServerStandIn
 {
     /// <summary>
-    /// The kinds of column that the stand-in sends.
-    /// </summary>
-    public enum ColumnKind
-    {
-        NVarChar,
-        TinyInt,
-        Int,
-        Bit,
-        DateTime
-    }
-
-    /// <summary>
     /// What a statement gives: rows under named columns, no rows at all (Columns empty), or an error.
     /// </summary>
     public class Result
