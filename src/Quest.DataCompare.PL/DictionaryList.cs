@@ -10,7 +10,6 @@ namespace Quest.DataCompare.PL
     public class DictionaryList : IEnumerable<DatabaseEntity>
     {
         private List<DatabaseEntity> m_items = new List<DatabaseEntity>();
-        private List<string> m_keys = new List<string>();
         private Dictionary<string, DatabaseEntity> m_dictionary = new Dictionary<string, DatabaseEntity>();
 
         /// <param name="itemType">The kind of the entities.</param>
@@ -52,7 +51,6 @@ namespace Quest.DataCompare.PL
         public void Add(string key, DatabaseEntity entity)
         {
             m_dictionary.Add(key, entity);
-            m_keys.Add(key);
             m_items.Add(entity);
         }
 
@@ -63,12 +61,10 @@ namespace Quest.DataCompare.PL
 
         public void Remove(string key)
         {
-            int index = m_keys.IndexOf(key);
-            if (index >= 0)
+            DatabaseEntity entity;
+            if (m_dictionary.Remove(key, out entity))
             {
-                m_dictionary.Remove(key);
-                m_keys.RemoveAt(index);
-                m_items.RemoveAt(index);
+                m_items.Remove(entity);
             }
         }
 

@@ -237,6 +237,8 @@ namespace SqlServerStandIn
         private Result indexes(string l)
         {
             bool newForm = l.Contains("[isincluded]");
+            bool filter = l.Contains("[filter]");
+            bool fileGroup = l.Contains("[filegroup]");
             Result result = new Result();
             foreach (string name in new[] { "parent", "parentowner", "name", "column" })
                 result.Column(name, ColumnKind.NVarChar);
@@ -247,9 +249,9 @@ namespace SqlServerStandIn
                 result.Column(name, ColumnKind.Bit);
             if (newForm)
                 result.Column("IsIncluded", ColumnKind.Bit);
-            if (l.Contains("[filter]"))
+            if (filter)
                 result.Column("Filter", ColumnKind.NVarChar);
-            if (l.Contains("[filegroup]"))
+            if (fileGroup)
                 result.Column("Filegroup", ColumnKind.NVarChar);
 
             foreach (Catalogue.Obj obj in Database.Tables.Concat(Database.Views).Where(keep))
@@ -272,9 +274,9 @@ namespace SqlServerStandIn
                         };
                         if (newForm)
                             row.Add(key.Included);
-                        if (result.Names.Contains("Filter"))
+                        if (filter)
                             row.Add(index.Filter ?? string.Empty);
-                        if (result.Names.Contains("Filegroup"))
+                        if (fileGroup)
                             row.Add(index.FileGroup);
                         result.Add(row.ToArray());
                     }
