@@ -110,6 +110,7 @@ namespace Quest.DataCompare.PLMSSQL.Tests
                 Assert.Equal("'it''s'", literal("sales.Orders", "Status", "it's"));
                 Assert.Equal("1234.5", literal("sales.Orders", "Weight", 1234.5));
                 Assert.Equal("1234.56", literal("sales.Orders", "Total", 1234.56m));
+                Assert.Equal("((0))", literal("sales.Orders", "Total", null));
                 Assert.Equal("'2026-12-11'", literal("sales.Orders", "OrderDate", new DateTime(2026, 12, 11, 10, 20, 30)));
                 Assert.Equal("'10:20:30'", literal("sales.Orders", "ShipTime", new TimeSpan(10, 20, 30)));
                 Assert.Equal("'2026-12-11T10:20:30.123'", literal("dbo.Customers", "CreatedOn", new DateTime(2026, 12, 11, 10, 20, 30, 123)));

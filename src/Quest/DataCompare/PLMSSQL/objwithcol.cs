@@ -329,7 +329,7 @@ namespace Quest.DataCompare.PLMSSQL
                         string sFloat = Convert.ToDouble(data).ToString(this.numFormatInfo);
                         sk.Write(sFloat);
                     }
-                    catch (InvalidCastException)
+                    catch (Exception e) when (e is InvalidCastException || e is FormatException)
                     {
                         string sValue = checkForNullDataNumberDataTypes(msc);
                         sk.Write(sValue);
@@ -347,7 +347,7 @@ namespace Quest.DataCompare.PLMSSQL
                         string sDecimal = Convert.ToDecimal(data).ToString(this.numFormatInfo);
                         sk.Write(sDecimal);
                     }
-                    catch (InvalidCastException)
+                    catch (Exception e) when (e is InvalidCastException || e is FormatException)
                     {
                         string sValue = checkForNullDataNumberDataTypes(msc);
                         sk.Write(sValue);
