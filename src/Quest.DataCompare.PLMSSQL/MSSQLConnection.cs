@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Text;
@@ -165,10 +166,12 @@ WHERE CAST(HAS_DBACCESS(sd.name) AS bit) = 1";
             }
             else
             {
-                builder.Append(string.Format("user id={0};data source={1};persist security info=True;password={2}", Login, DataSource, Password));
+                DbConnectionStringBuilder.AppendKeyValuePair(builder, "user id", Login);
+                builder.Append(string.Format(";data source={0};persist security info=True", DataSource));
+                DbConnectionStringBuilder.AppendKeyValuePair(builder, "password", Password);
             }
             builder.Append(";Pooling=False");
-            builder.Append(";Initial Catalog=" + CurrentDB);
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, "Initial Catalog", CurrentDB);
             builder.Append(";Connection timeout=" + Timeout + ";");
             var conn = new SqlConnection(builder.ToString());
             return conn;

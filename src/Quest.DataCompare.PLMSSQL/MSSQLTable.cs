@@ -235,8 +235,8 @@ namespace Quest.DataCompare.PLMSSQL
             builder.Append(string.Format("FILLFACTOR = {0}, " + Environment.NewLine, item.FillFactor));
             builder.Append(string.Format("IGNORE_DUP_KEY = {0}, " + Environment.NewLine, (item.IgnoreDuplKeys ? "ON" : "OFF")));
             builder.Append(string.Format("STATISTICS_NORECOMPUTE = {0}, " + Environment.NewLine, (item.StatsNoRecompute ? "ON" : "OFF")));
-            builder.Append(string.Format("ALLOW_ROW_LOCKS = {0}, " + Environment.NewLine, (item.DisallowRowLock ? "ON" : "OFF")));
-            builder.Append(string.Format("ALLOW_PAGE_LOCKS = {0} " + Environment.NewLine, (item.DisallowPageLock ? "ON" : "OFF")));
+            builder.Append(string.Format("ALLOW_ROW_LOCKS = {0}, " + Environment.NewLine, (item.DisallowRowLock ? "OFF" : "ON")));
+            builder.Append(string.Format("ALLOW_PAGE_LOCKS = {0} " + Environment.NewLine, (item.DisallowPageLock ? "OFF" : "ON")));
             builder.Append(") ");
             builder.Append(Environment.NewLine);
             return builder.ToString();

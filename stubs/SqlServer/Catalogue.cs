@@ -123,6 +123,7 @@ namespace SqlServerStandIn
         public class DdlTrigger
         {
             public string Name { get; set; }
+            /// <summary>The events it fires on, comma separated.</summary>
             public string Event { get; set; }
             public bool Disabled { get; set; }
         }

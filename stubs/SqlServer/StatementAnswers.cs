@@ -239,6 +239,7 @@ namespace SqlServerStandIn
             bool newForm = l.Contains("[isincluded]");
             bool filter = l.Contains("[filter]");
             bool fileGroup = l.Contains("[filegroup]");
+            bool allowFlags = l.Contains("i.allow_page_locks as");
             Result result = new Result();
             foreach (string name in new[] { "parent", "parentowner", "name", "column" })
                 result.Column(name, ColumnKind.NVarChar);
@@ -270,7 +271,7 @@ namespace SqlServerStandIn
                             obj.Name, obj.Schema, index.Name, desc ? key.Name.Substring(0, key.Name.Length - 5) : key.Name,
                             index.Unique || index.PrimaryKey || index.UniqueKey, index.Clustered, isTable, !isTable, index.PadIndex,
                             index.FillFactor == 0 ? 100 : index.FillFactor, index.IgnoreDupKey, index.NoRecompute,
-                            index.AllowPageLocks == newForm, index.AllowRowLocks == newForm, desc, index.UniqueKey, index.PrimaryKey
+                            index.AllowPageLocks == allowFlags, index.AllowRowLocks == allowFlags, desc, index.UniqueKey, index.PrimaryKey
                         };
                         if (newForm)
                             row.Add(key.Included);
@@ -322,8 +323,11 @@ namespace SqlServerStandIn
             int id = 2000;
             foreach (Catalogue.DdlTrigger trigger in Database.DdlTriggers)
             {
-                if (!trigger.Disabled && (trigger.Event == "ALTER_TABLE" || trigger.Event == "DROP_INDEX"))
-                    result.Add(id, trigger.Name);
+                foreach (string watched in trigger.Event.Split(','))
+                {
+                    if (!trigger.Disabled && (watched == "ALTER_TABLE" || watched == "DROP_INDEX"))
+                        result.Add(id, trigger.Name);
+                }
                 id++;
             }
             return result;

@@ -18,6 +18,10 @@ namespace Quest.DataCompare.PLMSSQL.Tests
                 connection.Disconnect();
                 Assert.False(connection.Connected);
 
+                sql.Password = "Shop;Pooling=True";
+                sql.Server.Catalogue.Logins[0].Password = sql.Password;
+                Assert.True(sql.Connect("shop").Connection.Connected);
+
                 Assert.True(((MSSQLConnection)azure.Connect("shop").Connection).IsAzure);
             }
         }

@@ -161,7 +161,7 @@ namespace Quest.DataCompare.PLMSSQL.Tests
             Assert.Equal("[Name] as c2", name.GetStringForSelect("c2"));
             Assert.Equal("CAST([Id] as varchar(100))", id.GetStringForOrderBy("c1", CommonDatatype.String));
             Assert.Equal("CAST([Name] as bigint)", name.GetStringForOrderBy("c2", CommonDatatype.Int));
-            Assert.Equal("CAST([Name] as varbinary)", name.GetStringForOrderBy("c2", CommonDatatype.String));
+            Assert.Equal("CAST([Name] as varbinary(8000))", name.GetStringForOrderBy("c2", CommonDatatype.String));
             Assert.Equal("CAST([Guid] as varchar(max))", ((MSSQLColumn)customers.Columns["Guid"]).GetStringForOrderBy("c3", CommonDatatype.XMLType));
             Assert.Equal("c1", location.GetStringForOrderBy("c1", CommonDatatype.String));
             Assert.Equal("c4", id.GetStringForOrderBy("c4", CommonDatatype.Int));

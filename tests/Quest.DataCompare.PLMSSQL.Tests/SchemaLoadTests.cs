@@ -62,7 +62,8 @@ namespace Quest.DataCompare.PLMSSQL.Tests
                 Assert.True(column(orders, "Updated").Desc);
                 Assert.Equal("([Status]<>'void')", recent.Filer);
                 Assert.True(recent.StatsNoRecompute);
-                Assert.False(recent.DisallowPageLock);
+                Assert.True(recent.DisallowPageLock);
+                Assert.False(recent.DisallowRowLock);
                 Assert.Equal(new[] { "CustomerId", "OrderDate" }, index(orders, "IX_Orders_Customer").IndexedColumns.Keys.Cast<string>());
 
                 MSSQLConstraint fk = (MSSQLConstraint)orders.KeysForeign["FK_Orders_Customers"];
@@ -73,6 +74,9 @@ namespace Quest.DataCompare.PLMSSQL.Tests
                 Assert.True(column(orders, "CustomerId").IsInForeignKey);
                 Assert.False(((MSSQLConstraint)((MSSQLTable)db.Tables["dbo.Customer's Notes"]).KeysForeign["FK_Notes_Customers"]).IsEnabled);
                 Assert.Equal(new[] { "FK_Orders_Customers", "FK_Notes_Customers" }, customers.FKeysFrom.Select(k => k.Name));
+                MSSQLConstraint twoColumns = (MSSQLConstraint)((MSSQLTable)sql.Load("archive").Tables["dbo.OldOrderLines"]).KeysForeign["FK_OldOrderLines_OldOrders"];
+                Assert.Equal(new[] { "OrderId", "OrderYear" }, twoColumns.Columns.Select(c => c.Name));
+                Assert.Equal(new[] { "Id", "Year" }, twoColumns.RefColumns.Cast<string>());
 
                 Assert.True(((MSSQLTrigger)customers.Triggers["trg_Customers_Audit"]).Enabled);
                 Assert.False(((MSSQLTrigger)customers.Triggers["trg_Customers_Legacy"]).Enabled);
@@ -111,6 +115,8 @@ namespace Quest.DataCompare.PLMSSQL.Tests
                 List<int> during = new List<int>();
                 sql.Load("shop", null, new Progress { OnCaption = c => during.Add(sql.Server.CostLimit) });
                 Assert.All(during, limit => Assert.Equal(0, limit));
+                Assert.Equal(300, sql.Server.CostLimit);
+                Assert.Empty(sql.Load("shop", null, new Progress { IsCancellationRequested = true }).Tables);
                 Assert.Equal(300, sql.Server.CostLimit);
 
                 Progress progress = new Progress();

@@ -128,8 +128,8 @@ namespace Quest.DataCompare.PLMSSQL.Tests
             using (StandIn sql = new StandIn())
             {
                 MSSQLDatabase db = sql.Load("shop");
-                Assert.Equal("DISABLE TRIGGER [ddl_guard] ON DATABASE;\n", join(db.ScriptDisableDDLTriggers()));
-                Assert.Equal("ENABLE TRIGGER [ddl_guard] ON DATABASE;\n", join(db.ScriptEnableDDLTriggers()));
+                Assert.Equal("DISABLE TRIGGER [ddl_guard] ON DATABASE;\nDISABLE TRIGGER [ddl_audit] ON DATABASE;\n", join(db.ScriptDisableDDLTriggers()));
+                Assert.Equal("ENABLE TRIGGER [ddl_guard] ON DATABASE;\nENABLE TRIGGER [ddl_audit] ON DATABASE;\n", join(db.ScriptEnableDDLTriggers()));
             }
         }
     }

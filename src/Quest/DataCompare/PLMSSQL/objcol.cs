@@ -427,7 +427,7 @@ namespace Quest.DataCompare.PLMSSQL
                 return "CAST(" + this.NameQuoted + " as bigint)";
 
             else if(this.GetCompatibleType() == CommonDatatype.String && this.XType != (byte)MSSQLDataType.CLR)
-                return "CAST(" + this.NameQuoted + " as varbinary)";
+                return "CAST(" + this.NameQuoted + " as varbinary(8000))";
 
             else if(this.GetCompatibleType() == CommonDatatype.XMLType)
                 return "CAST(" + this.NameQuoted + " as varchar(max))";

@@ -56,12 +56,12 @@ namespace Quest.DataCompare.PLMSSQL
                         " WHERE config = 1545 " + 
                         " EXEC sp_configure 'query governor cost limit', '0' " +
                         " RECONFIGURE WITH OVERRIDE ";
+                    if (plProgress.IsCancellationRequested) return;
                     using (base.CurrentCommand = Connection.CreateDbCommand(strQuery))
                     using (IDataReader rDescr = base.CurrentCommand.ExecuteReader())
                     {
                         if (rDescr.Read())
                         {
-                            if (plProgress.IsCancellationRequested) return;
                             serverThreshold = rDescr.GetInt32(0); 
                         }
                     }
@@ -629,8 +629,8 @@ CAST(INDEXPROPERTY(i.object_id, i.name, N'IsPadIndex') AS bit) AS [PadIndex],
 	CASE when(i.fill_factor = 0) then 100 else i.fill_factor end AS [FillFactor],
 	i.ignore_dup_key AS [IgnoreDuplKeys],
 	s.no_recompute AS [StatsNorecompute],
-  i.allow_page_locks AS [DisallowPageLocks],
-	i.allow_row_locks AS [DisallowRowLocks],
+  CONVERT(bit, 1 - i.allow_page_locks) AS [DisallowPageLocks],
+	CONVERT(bit, 1 - i.allow_row_locks) AS [DisallowRowLocks],
  {0} 
 {1}
 ik.is_descending_key as [desc],
@@ -902,6 +902,13 @@ INNER JOIN syscolumns c2 ON c2.colid = fk.rkey AND c2.id = fk.rkeyid";
                                 MSSQLConstraint constraint = new MSSQLConstraint();
                                 InitEntity(constraint, (string)rDescr["name"]);
 
+                                if (fkTable.KeysForeign.ContainsKey(constraint.Name))
+                                {
+                                    //* A key of several columns has a row for each column: remove the key read so far and re-add it with this column *//
+                                    constraint = (MSSQLConstraint)fkTable.KeysForeign[constraint.Name];
+                                    fkTable.KeysForeign.Remove(constraint.Name);
+                                }
+
                                 if (rDescr["column"] != DBNull.Value)
                                 {
                                     ((MSSQLColumn)fkTable.Columns[rDescr["column"].ToString()]).IsInForeignKey = true;
@@ -949,6 +956,7 @@ INNER JOIN syscolumns c2 ON c2.colid = fk.rkey AND c2.id = fk.rkeyid";
                                     MSSQLTable refTable = (MSSQLTable)m_itreecollTables[strToSchema + '.' + constraint.RefTable.Name];
                                     if (refTable != null)
                                     {
+                                        refTable.FKeysFrom.Remove(constraint.FullName);
                                         refTable.FKeysFrom.Add(constraint);
                                     }
 
@@ -1108,7 +1116,7 @@ WHERE OBJECTPROPERTY(o.id, 'IsTrigger') = 1";
                     using (base.CurrentCommand = Connection.CreateDbCommand(strQuery))
                     using (IDataReader rDescr = base.CurrentCommand.ExecuteReader())
                     {
-                        if (rDescr.Read())
+                        while (rDescr.Read())
                         {
                             if (plProgress.IsCancellationRequested)
                                 return;
@@ -1118,7 +1126,9 @@ WHERE OBJECTPROPERTY(o.id, 'IsTrigger') = 1";
                             trigger.Parent = this;
                             trigger.Description = SQLObject.DDLTriggerDatabase.ToString();
 
-                            this.m_itreecollTriggers.Add(trigger);
+                            // a trigger has a row for each of its events
+                            if (!this.m_itreecollTriggers.ContainsKey(trigger.FullName))
+                                this.m_itreecollTriggers.Add(trigger);
 
                         }
                     }
