@@ -17,7 +17,7 @@ namespace Quest.DataCompare.PLMSSQL
         private Boolean m_bIsComputed;
         private int m_nColID;
         private int m_nXUserType;
-        private string m_nXUserTypeName;
+        private string m_sXUserTypeName;
         private string m_XUserTypeSchema;
         private string m_XUserTypeAssembly;
         
@@ -26,11 +26,11 @@ namespace Quest.DataCompare.PLMSSQL
         {
             get
             {
-                return m_nXUserTypeName;
+                return m_sXUserTypeName;
             }
             set
             {
-                m_nXUserTypeName = value;
+                m_sXUserTypeName = value;
             }
         }
 

@@ -16,7 +16,7 @@ namespace Quest.DataCompare.PLMSSQL
     /// </summary>
     public class MSSQLConnection : PL.BaseConnection
     {
-        private bool m_cheched;
+        private bool m_checked;
         public bool IsAzure { get; set; }
 
         #region IConnection
@@ -39,7 +39,7 @@ namespace Quest.DataCompare.PLMSSQL
 
         private string[] getMsSqlDBList()
         {
-            String currentBd = Parameters.CurrentDB;
+            String currentDb = Parameters.CurrentDB;
             try
             {
                 ChangeDatabase("master");
@@ -55,15 +55,15 @@ WHERE CAST(HAS_DBACCESS(sd.name) AS bit) = 1";
             }
             finally
             {
-                if (currentBd != null && currentBd != String.Empty)
-                    ChangeDatabase(currentBd);
+                if (currentDb != null && currentDb != String.Empty)
+                    ChangeDatabase(currentDb);
             }
         }
 
         private string[] getAzureDBList()
         {
 
-            String currentBd = Parameters.CurrentDB;
+            String currentDb = Parameters.CurrentDB;
             ChangeDatabase("master");
             try
             {
@@ -78,8 +78,8 @@ WHERE CAST(HAS_DBACCESS(sd.name) AS bit) = 1";
             }
             finally
             {
-                if (!String.IsNullOrEmpty(currentBd))
-                    ChangeDatabase(currentBd);
+                if (!String.IsNullOrEmpty(currentDb))
+                    ChangeDatabase(currentDb);
             }
         }
 
@@ -180,7 +180,7 @@ WHERE CAST(HAS_DBACCESS(sd.name) AS bit) = 1";
         public override void Connect()
         {
             createAndOpenConnection();
-            if (!m_cheched)
+            if (!m_checked)
             {
                 IsAzure = checkAzureConnection();
             }
@@ -204,7 +204,7 @@ WHERE CAST(HAS_DBACCESS(sd.name) AS bit) = 1";
             cmd.CommandTimeout = CommandTimeout;
             object databaseEngineEdition = cmd.ExecuteScalar();
             var engineEdition = Convert.ToInt32(databaseEngineEdition);
-            m_cheched = true;
+            m_checked = true;
             if (engineEdition == 5)
             {
                 return true;

@@ -62,7 +62,7 @@ namespace Quest.DataCompare.PLMSSQL
             set { m_bIsEnabled = value; }
         }
 
-        public bool bIndexUsed
+        public bool IndexUsed
         {
             get { return m_bIndexUsed; }
             set { m_bIndexUsed = value; }

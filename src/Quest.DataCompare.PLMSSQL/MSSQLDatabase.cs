@@ -14,7 +14,7 @@ namespace Quest.DataCompare.PLMSSQL
     {
         private byte m_nCompatibilityLevel;
         private bool m_ServerCaseSensitive;
-        Dictionary<int, UserDefineType> dUserDefinedTypes = null;
+        Dictionary<int, UserDefineType> m_userDefinedTypes = null;
         private class UserDefineType
         {
             public int TypeId { get; set; }
@@ -23,10 +23,10 @@ namespace Quest.DataCompare.PLMSSQL
             public string AssemblyName { get; set; }
         }
 
-        int serverThreshold;
+        private int m_serverThreshold;
         protected override void CancelCurrentDbCommand()
         {
-            restoreCostLimit(serverThreshold);
+            restoreCostLimit(m_serverThreshold);
             base.CancelCurrentDbCommand();
         }
 
@@ -62,7 +62,7 @@ namespace Quest.DataCompare.PLMSSQL
                     {
                         if (rDescr.Read())
                         {
-                            serverThreshold = rDescr.GetInt32(0); 
+                            m_serverThreshold = rDescr.GetInt32(0); 
                         }
                     }
 
@@ -1148,7 +1148,7 @@ WHERE OBJECTPROPERTY(o.id, 'IsTrigger') = 1";
             }
             finally
             {
-                restoreCostLimit(serverThreshold);
+                restoreCostLimit(m_serverThreshold);
             }
             Settings.LogInfo(Settings.Log__ReadingCompleted);
         }
@@ -1172,9 +1172,9 @@ WHERE OBJECTPROPERTY(o.id, 'IsTrigger') = 1";
 
         private UserDefineType getUserType(int xUserTypeId)
         {
-            if (dUserDefinedTypes == null)
+            if (m_userDefinedTypes == null)
             {
-                dUserDefinedTypes = new Dictionary<int, UserDefineType>();
+                m_userDefinedTypes = new Dictionary<int, UserDefineType>();
 
                 string strQuery;
 
@@ -1207,7 +1207,7 @@ where CONVERT (bit,t.is_user_defined) = 1";
                         if (rDescr["assembly_class"] != DBNull.Value)
                             type.AssemblyName = (string)rDescr["assembly_class"];
 
-                        dUserDefinedTypes.Add(type.TypeId, type);
+                        m_userDefinedTypes.Add(type.TypeId, type);
 
                     }
                 }
@@ -1215,7 +1215,7 @@ where CONVERT (bit,t.is_user_defined) = 1";
 
             UserDefineType retType;
 
-            if (dUserDefinedTypes.TryGetValue(xUserTypeId, out retType))
+            if (m_userDefinedTypes.TryGetValue(xUserTypeId, out retType))
                 return retType;
 
             return null;

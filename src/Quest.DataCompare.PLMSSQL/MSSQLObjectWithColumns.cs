@@ -18,7 +18,7 @@ namespace Quest.DataCompare.PLMSSQL
 
         protected DictionaryList m_itreecollTriggers;
         protected DictionaryList m_itreecollIndexes;
-        private NumberFormatInfo numFormatInfo;
+        private NumberFormatInfo m_numFormatInfo;
         private bool m_containsIdentityColumn;
         #endregion
 
@@ -26,9 +26,9 @@ namespace Quest.DataCompare.PLMSSQL
 
         public MSSQLObjectWithColumns()
         {
-            numFormatInfo = (NumberFormatInfo)NumberFormatInfo.InvariantInfo.Clone();
-            numFormatInfo.NumberDecimalSeparator = ".";
-            numFormatInfo.NumberGroupSeparator = "";
+            m_numFormatInfo = (NumberFormatInfo)NumberFormatInfo.InvariantInfo.Clone();
+            m_numFormatInfo.NumberDecimalSeparator = ".";
+            m_numFormatInfo.NumberGroupSeparator = "";
         }
         #endregion
 		
@@ -58,11 +58,11 @@ namespace Quest.DataCompare.PLMSSQL
         /// for INSERTs use "forUpdate= false" and "columnList=null"
         /// checks for unsupported data types, esp for NON-PK-UDDT columns
         /// </summary>
-        private string checkForUsupportedTypeColumn(SynchOptions syncOptions, List<string> columnList, bool forUpdate)
+        private string checkForUnsupportedTypeColumn(SynchOptions syncOptions, List<string> columnList, bool forUpdate)
         {
             string sResult = string.Empty;
 
-            bool containsUDDT = false;
+            bool containsIdentity = false;
             bool containsTimestamp = false;
 
             foreach (ColumnPair cp in this.PairObject.ColumnPairs)
@@ -75,7 +75,7 @@ namespace Quest.DataCompare.PLMSSQL
                     {
                         if (mspcol != null && mspcol.IsActualForIgnoreIdentity() && !cp.IsKeyColumn)
                         {
-                            containsUDDT = true;
+                            containsIdentity = true;
                         }
                         if (mspcol.XType == 189) //Timestamp
                         {
@@ -89,7 +89,7 @@ namespace Quest.DataCompare.PLMSSQL
             {
                 sResult += string.Format(ResStrHelper.GetResString("Script_Contains_Timestamp"), this.Name) + Environment.NewLine;
             }
-            if (containsUDDT && !syncOptions.IgnoreIdentity)
+            if (containsIdentity && !syncOptions.IgnoreIdentity)
             {
                 if (forUpdate)
                 {
@@ -166,7 +166,7 @@ namespace Quest.DataCompare.PLMSSQL
         /// </summary>
         public override string ScriptBeforeInserts(SyncContext context, SynchOptions syncOptions)
         {
-            string sResult = checkForUsupportedTypeColumn(syncOptions, null, false);;
+            string sResult = checkForUnsupportedTypeColumn(syncOptions, null, false);;
 
             sResult += checkForIdentity(syncOptions);
 
@@ -180,7 +180,7 @@ namespace Quest.DataCompare.PLMSSQL
         /// <param name="columnList">List of columns to update</param>
         public override string ScriptBeforeUpdates(SyncContext context, SynchOptions syncOptions, List<String> columnList)
         {
-            return checkForUsupportedTypeColumn(syncOptions, columnList, true);
+            return checkForUnsupportedTypeColumn(syncOptions, columnList, true);
         }
 
         
@@ -326,7 +326,7 @@ namespace Quest.DataCompare.PLMSSQL
                     }
                     try
                     {
-                        string sFloat = Convert.ToDouble(data).ToString(this.numFormatInfo);
+                        string sFloat = Convert.ToDouble(data).ToString(this.m_numFormatInfo);
                         sk.Write(sFloat);
                     }
                     catch (Exception e) when (e is InvalidCastException || e is FormatException)
@@ -344,7 +344,7 @@ namespace Quest.DataCompare.PLMSSQL
                     }
                     try
                     {
-                        string sDecimal = Convert.ToDecimal(data).ToString(this.numFormatInfo);
+                        string sDecimal = Convert.ToDecimal(data).ToString(this.m_numFormatInfo);
                         sk.Write(sDecimal);
                     }
                     catch (Exception e) when (e is InvalidCastException || e is FormatException)

@@ -14,7 +14,7 @@ namespace Quest.DataCompare.PLMSSQL
         private String m_sWhenClause;
         private String m_sActionType;
         private String m_sText;
-        private bool enabled;
+        private bool m_bEnabled;
 
         #endregion
 
@@ -34,8 +34,8 @@ namespace Quest.DataCompare.PLMSSQL
 
         public bool Enabled
         {
-            get { return enabled; }
-            set { enabled = value; }
+            get { return m_bEnabled; }
+            set { m_bEnabled = value; }
         }
 
 		public String ReferencingNames
