@@ -404,7 +404,7 @@ namespace Quest.DataCompare.PLMSSQL
 
         public override string GetStringForSelect(string uniqueName)
         {
-            string sNameQuoted="";
+            string sNameQuoted;
             if (this.XType == (byte)MSSQLDataType.CLR)
             {
                 sNameQuoted = string.Format("{0}.ToString()", this.NameQuoted);

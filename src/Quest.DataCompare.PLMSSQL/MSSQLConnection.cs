@@ -173,8 +173,7 @@ WHERE CAST(HAS_DBACCESS(sd.name) AS bit) = 1";
             builder.Append(";Pooling=False");
             DbConnectionStringBuilder.AppendKeyValuePair(builder, "Initial Catalog", CurrentDB);
             builder.Append(";Connection timeout=" + Timeout + ";");
-            var conn = new SqlConnection(builder.ToString());
-            return conn;
+            return new SqlConnection(builder.ToString());
         }
 
         public override void Connect()
@@ -202,8 +201,7 @@ WHERE CAST(HAS_DBACCESS(sd.name) AS bit) = 1";
             string query = "SELECT SERVERPROPERTY('EngineEdition')";
             var cmd = new SqlCommand(query, Connection);
             cmd.CommandTimeout = CommandTimeout;
-            object databaseEngineEdition = cmd.ExecuteScalar();
-            var engineEdition = Convert.ToInt32(databaseEngineEdition);
+            var engineEdition = Convert.ToInt32(cmd.ExecuteScalar());
             m_checked = true;
             if (engineEdition == 5)
             {

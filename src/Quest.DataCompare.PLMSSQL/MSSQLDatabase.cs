@@ -726,7 +726,7 @@ AND INDEXPROPERTY(i.id, i.name, N'IsHypothetical') = 0
                             index.IsUniqueKey = (bool)rDescr["isUniqueKey"];
 
                             DictionaryList schemaOrUserCollection = this.CompatibilityLevel >= 90 ?
-                                (DictionaryList)m_itreecollSchemas : (DictionaryList)m_itreecollServerUsers;
+                                m_itreecollSchemas : m_itreecollServerUsers;
 
                             Database owner = (Database)schemaOrUserCollection[(string)rDescr["parentowner"]];
 
@@ -756,9 +756,7 @@ AND INDEXPROPERTY(i.id, i.name, N'IsHypothetical') = 0
                                     {
                                         string strColumn = rDescr["column"].ToString();
 
-                                        MSSQLColumn iColumn;
-
-                                        iColumn = (MSSQLColumn)indexParentObject.Columns[strColumn];
+                                        MSSQLColumn iColumn = (MSSQLColumn)indexParentObject.Columns[strColumn];
 
                                         iColumn.HasIndex = true;
 
@@ -927,9 +925,7 @@ INNER JOIN syscolumns c2 ON c2.colid = fk.rkey AND c2.id = fk.rkeyid";
 
                                     if (this.CompatibilityLevel >= 90)
                                     {
-                                        MSSQLSchema schema;
-
-                                        schema = (MSSQLSchema)m_itreecollSchemas[(string)rDescr["reftableowner"]];
+                                        MSSQLSchema schema = (MSSQLSchema)m_itreecollSchemas[(string)rDescr["reftableowner"]];
 
                                         if (schema != null)
                                         {
@@ -938,9 +934,7 @@ INNER JOIN syscolumns c2 ON c2.colid = fk.rkey AND c2.id = fk.rkeyid";
                                     }
                                     else
                                     {
-                                        MSSQLServerUser user;
-
-                                        user = (MSSQLServerUser)m_itreecollServerUsers[(string)rDescr["reftableowner"]];
+                                        MSSQLServerUser user = (MSSQLServerUser)m_itreecollServerUsers[(string)rDescr["reftableowner"]];
 
                                         if (user != null)
                                         {
@@ -1176,9 +1170,7 @@ WHERE OBJECTPROPERTY(o.id, 'IsTrigger') = 1";
             {
                 m_userDefinedTypes = new Dictionary<int, UserDefineType>();
 
-                string strQuery;
-
-                strQuery =
+                string strQuery =
 @"
 SELECT 
 t.user_type_id as [type_id],

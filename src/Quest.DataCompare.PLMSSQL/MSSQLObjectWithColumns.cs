@@ -77,7 +77,7 @@ namespace Quest.DataCompare.PLMSSQL
                         {
                             containsIdentity = true;
                         }
-                        if (mspcol.XType == 189) //Timestamp
+                        if (mspcol.XType == (byte)MSSQLDataType.Timestamp)
                         {
                             containsTimestamp = true;
                         }
@@ -106,8 +106,6 @@ namespace Quest.DataCompare.PLMSSQL
         /// </summary>
         private string checkForIdentity(SynchOptions syncOptions)
         {
-            String strSetIdentity;
-
             if (!syncOptions.IgnoreIdentity)
             {
                 m_containsIdentityColumn = false;
@@ -120,8 +118,7 @@ namespace Quest.DataCompare.PLMSSQL
                         string strSetIdentityObjectName = (syncOptions.SchemaQualify) ? this.Parent.NameQuoted + '.' : string.Empty;
                         strSetIdentityObjectName += this.NameQuoted;
 
-                        strSetIdentity = "SET IDENTITY_INSERT " + strSetIdentityObjectName + " ON" + Environment.NewLine;
-                        return strSetIdentity;
+                        return "SET IDENTITY_INSERT " + strSetIdentityObjectName + " ON" + Environment.NewLine;
                     }
                 }
             }
@@ -156,7 +153,7 @@ namespace Quest.DataCompare.PLMSSQL
         protected override bool ShouldIncludeColumnIntoWhere(SynchOptions syncOptions, ObjectColumn targetCol)
         {
             MSSQLColumn mspcol = (MSSQLColumn)targetCol;
-            return !mspcol.IsTypeTimestamp() && !mspcol.IsTypeBlob() && (mspcol.XType != 241);
+            return !mspcol.IsTypeTimestamp() && !mspcol.IsTypeBlob() && (mspcol.XType != (byte)MSSQLDataType.Xml);
         }
         #endregion
         
@@ -166,7 +163,7 @@ namespace Quest.DataCompare.PLMSSQL
         /// </summary>
         public override string ScriptBeforeInserts(SyncContext context, SynchOptions syncOptions)
         {
-            string sResult = checkForUnsupportedTypeColumn(syncOptions, null, false);;
+            string sResult = checkForUnsupportedTypeColumn(syncOptions, null, false);
 
             sResult += checkForIdentity(syncOptions);
 
@@ -190,15 +187,12 @@ namespace Quest.DataCompare.PLMSSQL
         /// </summary>
         public override string ScriptAfterInserts(SyncContext context, SynchOptions syncOptions)
         {
-            string strSetIdentity;
-
-            if (!syncOptions.IgnoreIdentity && m_containsIdentityColumn == true)
+            if (!syncOptions.IgnoreIdentity && m_containsIdentityColumn)
             {
                 string strSetIdentityObjectName = (syncOptions.SchemaQualify) ? this.Parent.NameQuoted + '.' : String.Empty;
                 strSetIdentityObjectName += this.NameQuoted;
 
-                strSetIdentity = "SET IDENTITY_INSERT " + strSetIdentityObjectName + " OFF" + Environment.NewLine;
-                return strSetIdentity;
+                return "SET IDENTITY_INSERT " + strSetIdentityObjectName + " OFF" + Environment.NewLine;
             }
             return string.Empty;
         }
@@ -326,13 +320,11 @@ namespace Quest.DataCompare.PLMSSQL
                     }
                     try
                     {
-                        string sFloat = Convert.ToDouble(data).ToString(this.m_numFormatInfo);
-                        sk.Write(sFloat);
+                        sk.Write(Convert.ToDouble(data).ToString(this.m_numFormatInfo));
                     }
                     catch (Exception e) when (e is InvalidCastException || e is FormatException)
                     {
-                        string sValue = checkForNullDataNumberDataTypes(msc);
-                        sk.Write(sValue);
+                        sk.Write(checkForNullDataNumberDataTypes(msc));
                     }
                     break;
 
@@ -344,13 +336,11 @@ namespace Quest.DataCompare.PLMSSQL
                     }
                     try
                     {
-                        string sDecimal = Convert.ToDecimal(data).ToString(this.m_numFormatInfo);
-                        sk.Write(sDecimal);
+                        sk.Write(Convert.ToDecimal(data).ToString(this.m_numFormatInfo));
                     }
                     catch (Exception e) when (e is InvalidCastException || e is FormatException)
                     {
-                        string sValue = checkForNullDataNumberDataTypes(msc);
-                        sk.Write(sValue);
+                        sk.Write(checkForNullDataNumberDataTypes(msc));
                     }
                     break;
 
@@ -400,9 +390,7 @@ namespace Quest.DataCompare.PLMSSQL
                         data = Convert.ToDateTime(data);
                     }
 
-                    string sDateValue = '\'' + ((DateTime)data).ToString("yyyy-MM-dd") + '\'';
-
-                    sk.Write(sDateValue);
+                    sk.Write('\'' + ((DateTime)data).ToString("yyyy-MM-dd") + '\'');
                     break;
 
                 case CommonDatatype.DateTime:
@@ -430,10 +418,9 @@ namespace Quest.DataCompare.PLMSSQL
                         data = Convert.ToDateTime(data);
                     }
 
-                    string format = (msc.XType == 42) ? @"yyyy-MM-ddTHH\:mm\:ss.FFFFFFF" : @"yyyy-MM-ddTHH\:mm\:ss.FFF";
+                    string format = (msc.XType == (byte)MSSQLDataType.DateTime2) ? @"yyyy-MM-ddTHH\:mm\:ss.FFFFFFF" : @"yyyy-MM-ddTHH\:mm\:ss.FFF";
 
-                    string sDateTimeValue = '\'' + ((DateTime)data).ToString(format) + '\'';
-                    sk.Write(sDateTimeValue);
+                    sk.Write('\'' + ((DateTime)data).ToString(format) + '\'');
                     break;
 
                 case CommonDatatype.DateTimeOffset:
@@ -463,14 +450,13 @@ namespace Quest.DataCompare.PLMSSQL
 
                     string dateFormat = @"yyyy-MM-ddTHH\:mm\:ss.FFFFFFF zzz";
 
-                    string dateString = '\'' + ((DateTimeOffset)data).ToString(dateFormat) + '\'';
-                    sk.Write(dateString);
+                    sk.Write('\'' + ((DateTimeOffset)data).ToString(dateFormat) + '\'');
                     break;
 
                 case CommonDatatype.Binary:
                     if (data == null)
                     {
-                        sk.Write(0.ToString());
+                        sk.Write("0");
                         break;
                     }
 
@@ -487,9 +473,9 @@ namespace Quest.DataCompare.PLMSSQL
                     }
 
                     if (bin)
-                        sk.Write(1.ToString());
+                        sk.Write("1");
                     else
-                        sk.Write(0.ToString());
+                        sk.Write("0");
 
                     break;
 

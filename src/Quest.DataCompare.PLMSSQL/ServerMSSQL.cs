@@ -35,7 +35,7 @@ namespace Quest.DataCompare.PLMSSQL
 
         public override string ScriptInit(DataCompareOptions.SynchOptions syncOptions)
         {
-            if (!(syncOptions.TransactionType == DataCompareOptions.TranType.Ignore))
+            if (syncOptions.TransactionType != DataCompareOptions.TranType.Ignore)
             {
                 return "SET XACT_ABORT ON";
             }
